@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Numerics;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using System.Security.Cryptography;
@@ -101,11 +102,12 @@ namespace ERacunLib
             string xadesns = "http://uri.etsi.org/01903/v1.1.1#";
             QualifyingPropertiesXml = xmlDoc.CreateElement("xds", "QualifyingProperties", xadesns);
             SignedPropertiesXml = xmlDoc.CreateElement("xds", "SignedProperties", xadesns);          
+            SignedPropertiesXml.SetAttribute("Id", "SignedProperties");
 
             XmlElement SignedSignaturePropertiesXml = xmlDoc.CreateElement("xds", "SignedSignatureProperties", xadesns);
 
             XmlElement SigningTimeXml = xmlDoc.CreateElement("xds", "SigningTime", xadesns);
-            SigningTimeXml.InnerText = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            SigningTimeXml.InnerText = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
             SignedSignaturePropertiesXml.AppendChild(SigningTimeXml);
 
             XmlElement SigningCertificateXml = xmlDoc.CreateElement("xds", "SigningCertificate", xadesns);
@@ -132,7 +134,7 @@ namespace ERacunLib
             X509IssuerNameXml.InnerText = certificate.IssuerName.Name;
 
             XmlElement X509SerialNumberXml = xmlDoc.CreateElement("ds", "X509SerialNumber", "http://www.w3.org/2000/09/xmldsig#");
-            X509SerialNumberXml.InnerText = certificate.SerialNumber;
+            X509SerialNumberXml.InnerText = new BigInteger(certificate.GetSerialNumber(), true).ToString();
 
             IssuerSerialXml.AppendChild(X509IssuerNameXml);
             IssuerSerialXml.AppendChild(X509SerialNumberXml);
@@ -166,6 +168,12 @@ namespace ERacunLib
             reference1.AddTransform(new XmlDsigExcC14NTransform());
             signedXml.AddReference(reference1);
 
+            // Reference the XAdES signed properties, so that the signature covers them too.
+            Reference reference2 = new Reference("#SignedProperties");
+            reference2.Type = XAdESSignedXml.XadesSignaturePropertiesNamespace;
+            reference2.AddTransform(new XmlDsigExcC14NTransform());
+            signedXml.AddReference(reference2);
+
             #pragma warning restore 618
 
             // Compute the signature.
@@ -197,11 +205,12 @@ namespace ERacunLib
 
             QualifyingPropertiesXml = xmlDoc.CreateElement("xds", "QualifyingProperties", xadesns);
             SignedPropertiesXml = xmlDoc.CreateElement("xds", "SignedProperties", xadesns);
+            SignedPropertiesXml.SetAttribute("Id", "SignedProperties");
           
             XmlElement SignedSignaturePropertiesXml = xmlDoc.CreateElement("xds", "SignedSignatureProperties", xadesns);
 
             XmlElement SigningTimeXml = xmlDoc.CreateElement("xds", "SigningTime", xadesns);
-            SigningTimeXml.InnerText = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            SigningTimeXml.InnerText = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
             SignedSignaturePropertiesXml.AppendChild(SigningTimeXml);
 
             XmlElement SigningCertificateXml = xmlDoc.CreateElement("xds", "SigningCertificate", xadesns);
@@ -212,7 +221,7 @@ namespace ERacunLib
             byte[] hash = sha256.ComputeHash(certificate.RawData);
 
             XmlElement DigestMethodXml = xmlDoc.CreateElement("xds", "DigestMethod", xadesns);
-            DigestMethodXml.SetAttribute("Algorithm", "http://www.w3.org/2000/09/xmldsig#rsa-sha1");
+            DigestMethodXml.SetAttribute("Algorithm", "http://www.w3.org/2001/04/xmlenc#sha256");
 
             XmlElement DigestValueXml = xmlDoc.CreateElement("xds", "DigestValue", xadesns);
             DigestValueXml.InnerText = Convert.ToBase64String(hash);
@@ -228,7 +237,7 @@ namespace ERacunLib
             X509IssuerNameXml.InnerText = certificate.IssuerName.Name;
 
             XmlElement X509SerialNumberXml = xmlDoc.CreateElement("ds", "X509SerialNumber", "http://www.w3.org/2000/09/xmldsig#");
-            X509SerialNumberXml.InnerText = certificate.SerialNumber;
+            X509SerialNumberXml.InnerText = new BigInteger(certificate.GetSerialNumber(), true).ToString();
 
             IssuerSerialXml.AppendChild(X509IssuerNameXml);
             IssuerSerialXml.AppendChild(X509SerialNumberXml);
@@ -254,13 +263,19 @@ namespace ERacunLib
 
             // Create a reference to be signed
             Reference reference = new Reference();
-            reference.DigestMethod = reference.Type = "";
+            reference.Type = "";
             reference.Uri = "";
 
             // Add an enveloped transformation to the reference.
             reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             reference.AddTransform(new XmlDsigExcC14NTransform());
             signedXml.AddReference(reference);
+
+            // Reference the XAdES signed properties, so that the signature covers them too.
+            Reference reference2 = new Reference("#SignedProperties");
+            reference2.Type = XAdESSignedXml.XadesSignaturePropertiesNamespace;
+            reference2.AddTransform(new XmlDsigExcC14NTransform());
+            signedXml.AddReference(reference2);
 
             #pragma warning restore 618
 

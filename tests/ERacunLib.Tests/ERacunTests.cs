@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -39,11 +41,16 @@ namespace ERacunLib.Tests
             _certificate.Dispose();
         }
 
-        [Fact]
-        public void SignERacun_AppendsXadesSignatureThatVerifies()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Sign_AppendsXadesSignatureThatCoversInvoiceAndSignedProperties(bool custom)
         {
             string signedxml;
-            ERacun.SignERacun(Invoice, out signedxml, _certificate.SerialNumber);
+            if (custom)
+                signedxml = XaDESsign.SignCustom(Invoice, _certificate, "");
+            else
+                ERacun.SignERacun(Invoice, out signedxml, _certificate.SerialNumber);
 
             XmlDocument doc = new XmlDocument();
             doc.PreserveWhitespace = true;
@@ -56,9 +63,18 @@ namespace ERacunLib.Tests
             XmlElement signature = (XmlElement)doc.SelectSingleNode("/inv:Invoice/ds:Signature", ns);
             Assert.True(CheckSignature(doc, signature));
 
-            XmlNode cert = signature.SelectSingleNode("ds:Object/xds:QualifyingProperties/xds:SignedProperties/xds:SignedSignatureProperties/xds:SigningCertificate/xds:Cert", ns);
-            Assert.Equal(Convert.ToBase64String(SHA1.HashData(_certificate.RawData)), cert.SelectSingleNode("xds:CertDigest/xds:DigestValue", ns).InnerText);
-            Assert.Equal(_certificate.SerialNumber, cert.SelectSingleNode("xds:IssuerSerial/ds:X509SerialNumber", ns).InnerText);
+            XmlNode properties = signature.SelectSingleNode("ds:Object/xds:QualifyingProperties/xds:SignedProperties/xds:SignedSignatureProperties", ns);
+            XmlNode signingTime = properties.SelectSingleNode("xds:SigningTime", ns);
+            Assert.InRange(XmlConvert.ToDateTime(signingTime.InnerText, XmlDateTimeSerializationMode.Utc), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+            XmlNode cert = properties.SelectSingleNode("xds:SigningCertificate/xds:Cert", ns);
+            Assert.Equal(custom ? SignedXml.XmlDsigSHA256Url : SignedXml.XmlDsigSHA1Url, cert.SelectSingleNode("xds:CertDigest/xds:DigestMethod/@Algorithm", ns).Value);
+            Assert.Equal(Convert.ToBase64String(custom ? SHA256.HashData(_certificate.RawData) : SHA1.HashData(_certificate.RawData)), cert.SelectSingleNode("xds:CertDigest/xds:DigestValue", ns).InnerText);
+            Assert.Equal(BigInteger.Parse("0" + _certificate.SerialNumber, NumberStyles.HexNumber).ToString(), cert.SelectSingleNode("xds:IssuerSerial/ds:X509SerialNumber", ns).InnerText);
+
+            string time = signingTime.InnerText;
+            signingTime.InnerText = "2000-01-01T00:00:00.000Z";
+            Assert.False(CheckSignature(doc, signature));
+            signingTime.InnerText = time;
 
             doc.SelectSingleNode("/inv:Invoice/inv:PayableAmount", ns).InnerText = "1.00";
             Assert.False(CheckSignature(doc, signature));
